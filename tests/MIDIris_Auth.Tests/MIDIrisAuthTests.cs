@@ -3,7 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +28,8 @@ namespace MIDIris_Auth.Tests
 
         static void Show(string eye) { File.Copy(Path.Combine(Folder, eye), Camera, true); }
 
+        static void ShowBlackFrame() { File.WriteAllBytes(Camera, Encoding.ASCII.GetBytes("P5\n8 6\n255\n").Concat(new byte[48]).ToArray()); }
+
         static void Unplug() { File.Delete(Camera); }
 
         static string Error(int code) { return Auth.GetErrDescription(code); }
@@ -36,6 +40,30 @@ namespace MIDIris_Auth.Tests
             var info = new MIDIris_DEVICE_INFO();
             Assert.Equal(0, Auth.Init("MIS100V2", ref info));
             return info;
+        }
+
+        static byte[] CaptureRaw(string eye)
+        {
+            Ready(eye);
+            var iris = new IrisData();
+            Assert.Equal(0, Auth.AutoCapture(out int quality, ref iris, 3000));
+            Assert.Equal(0, Auth.GetImage(out byte[] raw, IMAGE_FORMAT.RAW, 0));
+            return raw;
+        }
+
+        static CaptureData Capture(int timeout, Action whileRunning = null)
+        {
+            var done = new TaskCompletionSource<CaptureData>();
+            MIDIrisAuth.OnCaptureCompletedDataHandler handler = data => done.TrySetResult(data);
+            Auth.OnCaptureCompleted += handler;
+            try
+            {
+                Assert.Equal(0, Auth.StartCapture(timeout));
+                whileRunning?.Invoke();
+                Assert.True(done.Task.Wait(timeout + 5000), "no OnCaptureCompleted");
+                return done.Task.Result;
+            }
+            finally { Auth.OnCaptureCompleted -= handler; }
         }
 
         [Fact]
@@ -142,6 +170,105 @@ namespace MIDIris_Auth.Tests
             Ready();
             Assert.Equal(0, Auth.Uninit());
             Assert.Equal("Device not initialized", Error(Auth.Uninit()));
+        }
+
+        [Fact]
+        public void AutoCapture_previews_each_frame_and_returns_the_BMP()
+        {
+            var previews = new List<CaptureData>();
+            MIDIrisAuth.OnPreviewDataHandler handler = previews.Add;
+            var iris = new IrisData();
+            int quality;
+            Ready();
+            Auth.OnPreview += handler;
+            try { Assert.Equal(0, Auth.AutoCapture(out quality, ref iris, 3000)); }
+            finally { Auth.OnPreview -= handler; }
+            Assert.InRange(quality, 40, 100);
+            Assert.Equal(640 * 480 + 1078, iris.BitmapImageLen);
+            Assert.Equal(quality, previews.Last().Quality);
+            Assert.Equal(640, previews.Last().AutoCaptureBitmap.Width);
+        }
+
+        [Fact]
+        public void AutoCapture_fails_when_the_camera_is_unplugged()
+        {
+            var iris = new IrisData();
+            Ready();
+            Unplug();
+            Assert.Equal("Device not connected", Error(Auth.AutoCapture(out int quality, ref iris, 3000)));
+        }
+
+        [Fact]
+        public void StartCapture_completes_with_the_image()
+        {
+            Ready();
+            CaptureData result = Capture(3000);
+            Assert.Equal(0, result.ErrorCode);
+            Assert.InRange(result.Quality, 40, 100);
+            Assert.Equal(480, result.AutoCaptureBitmap.Height);
+        }
+
+        [Fact]
+        public void StartCapture_times_out_on_a_frame_with_no_pupil()
+        {
+            Ready();
+            ShowBlackFrame();
+            Assert.Equal("Capture timed out", Error(Capture(500).ErrorCode));
+        }
+
+        [Fact]
+        public void StopCapture_ends_a_running_capture_that_refuses_a_second_one()
+        {
+            Ready();
+            ShowBlackFrame();
+            CaptureData result = Capture(10000, () =>
+            {
+                Assert.Equal("Capture already running", Error(Auth.StartCapture()));
+                Assert.Equal(0, Auth.StopCapture());
+            });
+            Assert.Equal("Capture stopped", Error(result.ErrorCode));
+        }
+
+        [Fact]
+        public void Capture_calls_refuse_without_a_device_or_a_running_capture()
+        {
+            Ready();
+            Auth.Uninit();
+            Assert.Equal("Device not initialized", Error(Auth.StartCapture()));
+            Assert.Equal("Device not initialized", Error(Auth.GetImage(out byte[] image, IMAGE_FORMAT.BMP, 0)));
+            Assert.Equal("No capture running", Error(Auth.StopCapture()));
+        }
+
+        [Fact]
+        public void GetImage_gives_BMP_and_RAW_and_refuses_K7()
+        {
+            var iris = new IrisData();
+            Ready();
+            Assert.Equal(0, Auth.AutoCapture(out int quality, ref iris, 3000));
+            Assert.Equal(0, Auth.GetImage(out byte[] bmp, IMAGE_FORMAT.BMP, 0));
+            Assert.Equal(iris.BitmapImage, bmp);
+            Assert.Equal(0, Auth.GetImage(out byte[] raw, IMAGE_FORMAT.RAW, 0));
+            Assert.Equal(640 * 480, raw.Length);
+            Assert.Equal(bmp.Skip(1078 + 479 * 640), raw.Take(640));
+            Assert.Equal("Unsupported image format", Error(Auth.GetImage(out byte[] iso, IMAGE_FORMAT.K7, 0)));
+            Assert.Null(iso);
+        }
+
+        [Fact]
+        public void MatchIrisData_scores_the_same_eye_well_above_a_different_eye()
+        {
+            byte[] first = CaptureRaw("eye1.pgm"), second = CaptureRaw("eye2.pgm");
+            byte[] shifted = first.Skip(640 * 10 + 8).Concat(first.Take(640 * 10 + 8)).ToArray();
+            Assert.Equal(0, Auth.MatchIrisData(first, shifted, out int same));
+            Assert.Equal(0, Auth.MatchIrisData(first, second, out int different));
+            Assert.InRange(same, 80, 100);
+            Assert.InRange(different, 0, 40);
+        }
+
+        [Fact]
+        public void MatchIrisData_refuses_an_image_with_no_pupil()
+        {
+            Assert.Equal("No pupil found in image", Error(Auth.MatchIrisData(CaptureRaw("eye1.pgm"), new byte[640 * 480], out int score)));
         }
     }
 }
