@@ -107,6 +107,7 @@ namespace MIDIris_Auth
                 {
                     intTemplateLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 5000;
                     intImageLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 20000;
+                    deviceInfo = StDeviceInfo; ModelName = pcProductName;
                 }
             }
             catch (Exception ex) { WriteLog("MIDIris_Auth.InitDevice: " + ex.ToString()); throw new Exception(ex.ToString()); }

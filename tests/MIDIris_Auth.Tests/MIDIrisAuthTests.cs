@@ -117,6 +117,18 @@ namespace MIDIris_Auth.Tests
         }
 
         [Fact]
+        public void Init_sets_GetDeviceInfo_and_ModelName_and_a_failed_Init_keeps_them()
+        {
+            MIDIris_DEVICE_INFO info = Ready();
+            Assert.Equal(info, Auth.GetDeviceInfo());
+            Assert.Equal("MIS100V2", MIDIrisAuth.ModelName);
+            var other = new MIDIris_DEVICE_INFO();
+            Assert.NotEqual(0, Auth.Init("MIS999", ref other));
+            Assert.Equal(info, Auth.GetDeviceInfo());
+            Assert.Equal("MIS100V2", MIDIrisAuth.ModelName);
+        }
+
+        [Fact]
         public void GetErrDescription_describes_a_returned_code_and_an_unknown_one()
         {
             string text = Error(Auth.IsConnected("MIS999"));
