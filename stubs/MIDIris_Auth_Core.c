@@ -322,6 +322,7 @@ static int capture(const char *function, int quality, int timeout, CAPTURE_CALLB
     unsigned char *gray = malloc(WIDTH * HEIGHT);
     struct timespec start;
     int ret;
+    memset(q, 0, sizeof *q);
     clock_gettime(CLOCK_MONOTONIC, &start);
     for (;;) {
         if (stop_requested) { ret = E_CAPTURE_STOPPED; break; }
