@@ -342,16 +342,13 @@ namespace MIDIris_Auth
                     try
                     {
                         Marshal.Copy(ImageData.BitmapImage, tmpImage1, 0, ImageData.BitmapImageLen);
-                        using (MemoryStream ms = new MemoryStream(tmpImage1))
-                        {
-                            cd._AutoCaptureBitmap = new System.Drawing.Bitmap(ms);
-                        }
+                        cd._AutoCaptureBitmap = new System.Drawing.Bitmap(new MemoryStream(tmpImage1));
                         cd._Quality = QltyInfo.Quality;
                         cd._X = QltyInfo.X;
                         cd._Y = QltyInfo.Y;
                         cd._R = QltyInfo.R;
                     }
-                    catch { }
+                    catch { cd._ErrorCode = -1; }
                     finally
                     {
                         tmpImage1 = null;
@@ -362,7 +359,7 @@ namespace MIDIris_Auth
                 }
                 if (OnPreview != null) OnPreview(cd);
             }
-            catch (Exception ex) { WriteLog("MIDIris_Auth.p_CapturePreviwCallback: " + ex.ToString()); throw new Exception(ex.ToString()); }
+            catch (Exception ex) { WriteLog("MIDIris_Auth.p_CapturePreviwCallback: " + ex.ToString()); }
             finally
             {
                 isRunning_CapturePreviwCallback = false;
@@ -387,16 +384,13 @@ namespace MIDIris_Auth
                     try
                     {
                         Marshal.Copy(ImageData.BitmapImage, tmpImage1, 0, ImageData.BitmapImageLen);
-                        using (MemoryStream ms = new MemoryStream(tmpImage1))
-                        {
-                            ObjCaptureData._AutoCaptureBitmap = new System.Drawing.Bitmap(ms);
-                        }
+                        ObjCaptureData._AutoCaptureBitmap = new System.Drawing.Bitmap(new MemoryStream(tmpImage1));
                         ObjCaptureData._Quality = QltyInfo.Quality;
                         ObjCaptureData._X = QltyInfo.X;
                         ObjCaptureData._Y = QltyInfo.Y;
                         ObjCaptureData._R = QltyInfo.R;
                     }
-                    catch { }
+                    catch { ObjCaptureData._ErrorCode = -1; }
                     finally
                     {
                         tmpImage1 = null;
@@ -408,7 +402,7 @@ namespace MIDIris_Auth
                 if (OnCaptureCompleted != null)
                     OnCaptureCompleted(ObjCaptureData);
             }
-            catch (Exception ex) { WriteLog("MIDIris_Auth.p_CaptureCompleteCallBack: " + ex.ToString()); throw new Exception(ex.ToString()); }
+            catch (Exception ex) { WriteLog("MIDIris_Auth.p_CaptureCompleteCallBack: " + ex.ToString()); }
             finally
             {
                 GC.Collect();

@@ -221,6 +221,25 @@ namespace MIDIris_Auth.Tests
         }
 
         [Fact]
+        public void A_throwing_event_handler_leaves_the_capture_and_the_process_running()
+        {
+            var completed = new ManualResetEventSlim();
+            MIDIrisAuth.OnPreviewDataHandler preview = data => { throw new InvalidOperationException("preview handler"); };
+            MIDIrisAuth.OnCaptureCompletedDataHandler complete = data => { completed.Set(); throw new InvalidOperationException("completion handler"); };
+            var iris = new IrisData();
+            Ready();
+            Auth.OnPreview += preview;
+            Auth.OnCaptureCompleted += complete;
+            try
+            {
+                Assert.Equal(0, Auth.StartCapture(3000));
+                Assert.True(completed.Wait(8000), "no OnCaptureCompleted");
+                Assert.Equal(0, Auth.AutoCapture(out int quality, ref iris, 3000));
+            }
+            finally { Auth.OnPreview -= preview; Auth.OnCaptureCompleted -= complete; }
+        }
+
+        [Fact]
         public void StartCapture_times_out_on_a_frame_with_no_pupil()
         {
             Ready();
